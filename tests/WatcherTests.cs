@@ -1,0 +1,102 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+using ItemCfgFolder = TELDAFEN.Notas.Watcher.AlridexTray.AppConfiguration.ItemCfgFolder;
+
+namespace TELDAFEN.Notas.Watcher.Tests
+{
+    public class WatcherTests
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "watcher-tests-" + Guid.NewGuid().ToString("N"));
+
+        public WatcherTests()
+        {
+            AlridexTray.AppTempPath = Path.Combine(dir, "staging");
+            AlridexTray.AppConfigPath = Path.Combine(Directory.CreateDirectory(dir).FullName, "AlridexTray.json");
+        }
+
+        private ItemCfgFolder Client(string cnpj, string apiKey)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(dir, "clients", cnpj, "sub")).Parent.FullName;
+            return new ItemCfgFolder { cnpjCliente = cnpj, apiKey = apiKey, folderPath = folder };
+        }
+
+        private void SaveConfig(params ItemCfgFolder[] clients)
+        {
+            var cfg = new AlridexTray.AppConfiguration { listItensCfg = clients.ToList() };
+            File.WriteAllText(AlridexTray.AppConfigPath, JsonConvert.SerializeObject(cfg));
+        }
+
+        private string[] Staged(string cnpj)
+        {
+            return Directory.GetFiles(Path.Combine(AlridexTray.AppTempPath, cnpj)).Select(Path.GetFileName).ToArray();
+        }
+
+        // Files are written beside the folder and moved in whole: Linux has no exclusive lock for
+        // WaitForFile to wait on while a writer is still filling the file.
+        private void Drop(string path, int size)
+        {
+            File.WriteAllBytes(Path.Combine(dir, "part"), new byte[size]);
+            File.Move(Path.Combine(dir, "part"), path);
+        }
+
+        [Fact]
+        public void StartStagesClientXmlsUpTo1MiBAndExitStopsEverything()
+        {
+            ItemCfgFolder client = Client("11111111000111", "k");
+            SaveConfig(client);
+            AlridexTray tray = new AlridexTray();
+            bool ended = false;
+            tray.ThreadExit += (s, e) => ended = true;
+
+            Drop(Path.Combine(client.folderPath, "sub", "nota.xml"), 10);
+            Drop(Path.Combine(client.folderPath, "nota.txt"), 10);
+            Drop(Path.Combine(client.folderPath, "grande.xml"), 1048577);
+            Thread.Sleep(1500);
+            Assert.Equal(new[] { "nota.xml" }, Staged(client.cnpjCliente));
+
+            tray.trayIcon.ContextMenuStrip.Items[1].PerformClick();
+            Drop(Path.Combine(client.folderPath, "depois.xml"), 10);
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { "nota.xml" }, Staged(client.cnpjCliente));
+            Assert.False(tray.trayIcon.Visible);
+            Assert.True(ended);
+        }
+
+        [Fact]
+        public void StatusShowsPassesAndEachClientOrThatNoneIsConfigured()
+        {
+            SaveConfig();
+            AlridexTray tray = new AlridexTray();
+            Assert.Contains("Nenhum cliente configurado.", tray.GetStatus());
+
+            ItemCfgFolder client = Client("22222222000122", "k");
+            SaveConfig(client);
+            AlridexTray.UpdateAppConfig(client, 3, "OK");
+            string status = tray.GetStatus();
+            Assert.Contains(tray.watcherSender.lastExecution.AddMinutes(5).ToString("dd/MM/yyyy HH:mm:ss"), status);
+            Assert.Contains("CNPJ: 22222222000122 - Pasta: " + client.folderPath, status);
+            Assert.Contains("Arquivos: 3 - Status: OK", status);
+            tray.Sair();
+        }
+
+        [Fact]
+        public void LogWritesEachMessageOncePerInstance()
+        {
+            string message = Guid.NewGuid().ToString();
+            Log log = new Log();
+            log.AddLog(message);
+            log.AddLog(message);
+            new Log().AddLog(message);
+            Assert.Equal(2, File.ReadAllLines(LogFile()).Count(p => p.EndsWith(" - " + message)));
+        }
+
+        private static string LogFile()
+        {
+            return AppDomain.CurrentDomain.BaseDirectory + @"Log\" + "_Erro-" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
+        }
+    }
+}
