@@ -44,7 +44,14 @@ namespace TELDAFEN.Notas.Watcher
                 {
                     // Files go in flat, by name only, so same-named files from different
                     // subfolders overwrite each other.
-                    File.Copy(e.FullPath, Path.Combine(AlridexTray.AppTempPath, nrCNPJ, Path.GetFileName(e.Name)), true);
+                    try
+                    {
+                        File.Copy(e.FullPath, Path.Combine(AlridexTray.AppTempPath, nrCNPJ, Path.GetFileName(e.Name)), true);
+                    }
+                    catch (FileNotFoundException)
+                    {
+                        // The file went away after the wait, so there is nothing to stage.
+                    }
                 }
             }
         }
@@ -59,7 +66,9 @@ namespace TELDAFEN.Notas.Watcher
                 }
                 await Task.Delay(100);
             }
-            return true;
+            // FileInfo caches Exists, so it is read afresh once the waiting stops.
+            file.Refresh();
+            return file.Exists;
         }
 
         public void Dispose()

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using ItemCfgFolder = TELDAFEN.Notas.Watcher.AlridexTray.AppConfiguration.ItemCfgFolder;
 
@@ -97,6 +98,19 @@ namespace TELDAFEN.Notas.Watcher.Tests
         private static string LogFile()
         {
             return AppDomain.CurrentDomain.BaseDirectory + @"Log\" + "_Erro-" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
+        }
+
+        [Fact]
+        public async Task WaitForFileIsFalseWhenTheFileIsGone()
+        {
+            ItemCfgFolder client = Client("33333333000133", "k");
+            WatcherFolder watcher = new WatcherFolder(client.cnpjCliente, client.folderPath);
+            FileInfo file = new FileInfo(Path.Combine(dir, "gone.xml"));
+            File.WriteAllText(file.FullName, "<a/>");
+            Assert.True(file.Exists);
+            File.Delete(file.FullName);
+            Assert.False(await watcher.WaitForFile(file));
+            watcher.Dispose();
         }
     }
 }
