@@ -121,6 +121,7 @@ namespace TELDAFEN.Notas.Watcher
 
         public class AppConfiguration
         {
+            public string urlEnvio = "https://api.docs-portal.example/documentofiscal/enviarxml/";
             public List<ItemCfgFolder> listItensCfg = new List<ItemCfgFolder>();
 
             public class ItemCfgFolder

@@ -95,7 +95,7 @@ namespace TELDAFEN.Notas.Watcher
                 {
                     string json = JsonConvert.SerializeObject(sendFile);
 
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://api.docs-portal.example/documentofiscal/enviarxml/");
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(AlridexTray.GetAppConfig().urlEnvio);
 
                     httpWebRequest.Accept = "application/json";
                     httpWebRequest.ContentType = "application/json";

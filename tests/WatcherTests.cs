@@ -2,8 +2,12 @@ using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using TELDAFEN.Notas.Watcher.Stubs;
 using Xunit;
 using ItemCfgFolder = TELDAFEN.Notas.Watcher.AlridexTray.AppConfiguration.ItemCfgFolder;
 
@@ -25,9 +29,9 @@ namespace TELDAFEN.Notas.Watcher.Tests
             return new ItemCfgFolder { cnpjCliente = cnpj, apiKey = apiKey, folderPath = folder };
         }
 
-        private void SaveConfig(params ItemCfgFolder[] clients)
+        private void SaveConfig(string urlEnvio, params ItemCfgFolder[] clients)
         {
-            var cfg = new AlridexTray.AppConfiguration { listItensCfg = clients.ToList() };
+            var cfg = new AlridexTray.AppConfiguration { urlEnvio = urlEnvio, listItensCfg = clients.ToList() };
             File.WriteAllText(AlridexTray.AppConfigPath, JsonConvert.SerializeObject(cfg));
         }
 
@@ -48,7 +52,7 @@ namespace TELDAFEN.Notas.Watcher.Tests
         public void StartStagesClientXmlsUpTo1MiBAndExitStopsEverything()
         {
             ItemCfgFolder client = Client("11111111000111", "k");
-            SaveConfig(client);
+            SaveConfig(null, client);
             AlridexTray tray = new AlridexTray();
             bool ended = false;
             tray.ThreadExit += (s, e) => ended = true;
@@ -70,12 +74,12 @@ namespace TELDAFEN.Notas.Watcher.Tests
         [Fact]
         public void StatusShowsPassesAndEachClientOrThatNoneIsConfigured()
         {
-            SaveConfig();
+            SaveConfig(null);
             AlridexTray tray = new AlridexTray();
             Assert.Contains("Nenhum cliente configurado.", tray.GetStatus());
 
             ItemCfgFolder client = Client("22222222000122", "k");
-            SaveConfig(client);
+            SaveConfig(null, client);
             AlridexTray.UpdateAppConfig(client, 3, "OK");
             string status = tray.GetStatus();
             Assert.Contains(tray.watcherSender.lastExecution.AddMinutes(5).ToString("dd/MM/yyyy HH:mm:ss"), status);
@@ -111,6 +115,47 @@ namespace TELDAFEN.Notas.Watcher.Tests
             File.Delete(file.FullName);
             Assert.False(await watcher.WaitForFile(file));
             watcher.Dispose();
+        }
+
+        [Fact]
+        public void SendPostsEachClientsStagedXmlsAndRecordsTheOutcome()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string portal = Path.Combine(dir, "portal");
+            new Thread(() => PortalStub.Main(new[] { "http://127.0.0.1:" + port + "/", portal, "44444444000144=boa", "55555555000155=outra" })) { IsBackground = true }.Start();
+
+            ItemCfgFolder good = Client("44444444000144", "boa"), wrong = Client("55555555000155", "errada");
+            SaveConfig("http://127.0.0.1:" + port + "/documentofiscal/enviarxml/", good, wrong);
+            AlridexTray tray = new AlridexTray();
+            string rejected = Path.Combine(AlridexTray.AppTempPath, wrong.cnpjCliente, "c.xml");
+            File.WriteAllText(Path.Combine(AlridexTray.AppTempPath, good.cnpjCliente, "a.xml"), "<a/>");
+            File.WriteAllText(Path.Combine(AlridexTray.AppTempPath, good.cnpjCliente, "b.xml"), "<b/>");
+            File.WriteAllText(rejected, "<c/>");
+            MethodInfo pass = typeof(WatcherSender).GetMethod("timerToSend_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (int i = 0; i < 50; i++)
+            {
+                try { new TcpClient("127.0.0.1", port).Close(); break; } catch (SocketException) { Thread.Sleep(100); }
+            }
+            pass.Invoke(tray.watcherSender, new object[] { null, null });
+
+            AlridexTray.AppConfiguration cfg = AlridexTray.GetAppConfig();
+            Assert.Equal(new[] { "<a/>", "<b/>" }, Directory.GetFiles(Path.Combine(portal, good.cnpjCliente)).Select(File.ReadAllText).OrderBy(p => p));
+            Assert.Equal("OK", cfg.listItensCfg[0].statusEnvio);
+            Assert.Equal(2, cfg.listItensCfg[0].qtdArquivos);
+            Assert.Empty(Staged(good.cnpjCliente));
+            Assert.Equal("{\"mensagem\":\"API key invalida para o CNPJ 55555555000155\"}", cfg.listItensCfg[1].statusEnvio);
+            Assert.Equal(0, cfg.listItensCfg[1].qtdArquivos);
+            Assert.Equal(new[] { "c.xml" }, Staged(wrong.cnpjCliente));
+            Assert.Contains(cfg.listItensCfg[1].statusEnvio, File.ReadAllText(LogFile()));
+
+            // Mono on Linux reads a file's creation time as the older of its change and write times.
+            File.SetLastWriteTime(rejected, DateTime.Now.AddDays(-2));
+            pass.Invoke(tray.watcherSender, new object[] { null, null });
+            Assert.Empty(Staged(wrong.cnpjCliente));
+            tray.Sair();
         }
     }
 }
