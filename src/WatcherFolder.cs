@@ -35,24 +35,25 @@ namespace TELDAFEN.Notas.Watcher
         private async void OnCreatedAsync(object source, FileSystemEventArgs e)
         {
             FileInfo fileInf = new FileInfo(e.FullPath);
-            // Waits until the writer releases the file, and gives up if it disappears first.
-            if (await WaitForFile(fileInf))
+            try
             {
-                // Only files with the .xml extension up to 1 MiB (1048576 bytes) are staged. Names
-                // are matched case-insensitively.
-                if (fileInf.Extension.Trim().ToLower() == ".xml" && fileInf.Length <= 1048576)
+                // Waits until the writer releases the file, and gives up if it disappears first.
+                if (await WaitForFile(fileInf))
                 {
-                    // Files go in flat, by name only, so same-named files from different
-                    // subfolders overwrite each other.
-                    try
+                    // Only files with the .xml extension up to 1 MiB (1048576 bytes) are staged. Names
+                    // are matched case-insensitively.
+                    if (fileInf.Extension.Trim().ToLower() == ".xml" && fileInf.Length <= 1048576)
                     {
+                        // Files go in flat, by name only, so same-named files from different
+                        // subfolders overwrite each other.
                         File.Copy(e.FullPath, Path.Combine(AlridexTray.AppTempPath, nrCNPJ, Path.GetFileName(e.Name)), true);
                     }
-                    catch (FileNotFoundException)
-                    {
-                        // The file went away after the wait, so there is nothing to stage.
-                    }
                 }
+            }
+            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+            {
+                // Nothing awaits this handler, so an exception here would end the program. A file or
+                // folder that went away, a file being deleted, or a staged copy in use is not staged.
             }
         }
 

@@ -105,7 +105,7 @@ namespace TELDAFEN.Notas.Watcher.Tests
         }
 
         [Fact]
-        public async Task WaitForFileIsFalseWhenTheFileIsGone()
+        public async Task AFileGoneOrInUseIsSkippedNotFatal()
         {
             ItemCfgFolder client = Client("33333333000133", "k");
             WatcherFolder watcher = new WatcherFolder(client.cnpjCliente, client.folderPath);
@@ -114,7 +114,31 @@ namespace TELDAFEN.Notas.Watcher.Tests
             Assert.True(file.Exists);
             File.Delete(file.FullName);
             Assert.False(await watcher.WaitForFile(file));
+
+            // A name arriving again while a pass holds its staged copy can't be copied over it. An
+            // exception leaving the handler would end the program, and here reaches Failed instead.
+            string staged = Path.Combine(AlridexTray.AppTempPath, client.cnpjCliente, "nota.xml");
+            File.WriteAllText(staged, "<a/>");
+            File.WriteAllText(Path.Combine(dir, "nota.xml"), "<b/>");
+            Failed failed = new Failed();
+            SynchronizationContext.SetSynchronizationContext(failed);
+            using (File.Open(staged, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                typeof(WatcherFolder).GetMethod("OnCreatedAsync", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(watcher, new object[] { null, new FileSystemEventArgs(WatcherChangeTypes.Created, dir, "nota.xml") });
+            }
+            Assert.Null(failed.error);
             watcher.Dispose();
+        }
+
+        private class Failed : SynchronizationContext
+        {
+            public Exception error;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); } catch (Exception e) { error = e; }
+            }
         }
 
         [Fact]
