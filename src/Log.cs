@@ -33,8 +33,6 @@ namespace TELDAFEN.Notas.Watcher
                     {
                         Directory.CreateDirectory(PathLog);
                     }
-                    StringWriter stringWriter = new StringWriter();
-
                     streamWriter = new StreamWriter(PathLog + NameFile, true);
 
                     streamWriter.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")+" - "+log);
