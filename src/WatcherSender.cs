@@ -109,7 +109,7 @@ namespace TELDAFEN.Notas.Watcher
                         streamWriter.Close();
                     }
 
-                    using (StreamReader streamReader = new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream()))
+                    using (StreamReader streamReader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream()))
                     {
                         streamReader.ReadToEnd();
                     }
