@@ -50,10 +50,9 @@ namespace TELDAFEN.Notas.Watcher
         }
 
         private List<string> _log = new List<string>();
-        private Encoding encoding;
         public override Encoding Encoding
         {
-            get { return this.encoding ?? Encoding.Default; }
+            get { return Encoding.Default; }
         }
     }
 }
