@@ -121,12 +121,14 @@ namespace TELDAFEN.Notas.Watcher.Tests
             File.WriteAllText(staged, "<a/>");
             File.WriteAllText(Path.Combine(dir, "nota.xml"), "<b/>");
             Failed failed = new Failed();
+            SynchronizationContext previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(failed);
             using (File.Open(staged, FileMode.Open, FileAccess.Read, FileShare.None))
             {
                 typeof(WatcherFolder).GetMethod("OnCreatedAsync", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(watcher, new object[] { null, new FileSystemEventArgs(WatcherChangeTypes.Created, dir, "nota.xml") });
             }
+            SynchronizationContext.SetSynchronizationContext(previous);
             Assert.Null(failed.error);
             watcher.Dispose();
         }
